@@ -228,6 +228,7 @@ public sealed class PosForm : Form
         if (_signIn is not null) LayOut();
     }
 
+#if !MONO // Mono's Form has no OnDpiChanged to override, and never changes DPI.
     protected override void OnDpiChanged(DpiChangedEventArgs e)
     {
         base.OnDpiChanged(e);
@@ -239,6 +240,7 @@ public sealed class PosForm : Form
         SizeCurtain();
         LayOut();
     }
+#endif
 
     /// <summary>
     /// Bar on top, page below, sized by hand. The sign-in card and the
@@ -512,7 +514,7 @@ public sealed class PosForm : Form
             [
                 $"window      {Width}x{Height} ({WindowState})",
                 $"client      {ClientSize.Width}x{ClientSize.Height}",
-                $"dpi         {DeviceDpi} ({DeviceDpi * 100 / 96}%)",
+                $"dpi         {this.DeviceDpi} ({this.DeviceDpi * 100 / 96}%)",
                 $"bar         top={_bar.Top} height={_bar.Height} shown={_barShown}",
                 $"bar needs   {rowNeeded}px for its buttons",
                 $"body        top={_body.Top} height={_body.Height}",
@@ -620,7 +622,7 @@ public sealed class PosForm : Form
         }
     }
 
-    private static void OpenExternally(Uri uri)
+    internal static void OpenExternally(Uri uri)
     {
         if (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp) return;
         try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(uri.ToString()) { UseShellExecute = true }); }
@@ -778,7 +780,7 @@ public sealed class PosForm : Form
         var saved = Store.LoadSignIn();
         // The remember box always starts ticked; the method falls back to "username" when nothing
         // is saved.
-        _signIn.Prefill(saved?.Identifier ?? "", saved?.Method ?? "username", remember: true);
+        _signIn.Prefill(saved?.Identifier ?? "", saved?.Method ?? "username", keep: true);
         _signIn.Visible = true;
         _signIn.BringToFront();
         _bar.BringToFront();
@@ -998,7 +1000,7 @@ public sealed class PosForm : Form
         var paper = _prefs.ReceiptPaper == 58 ? 58 : 80;
         // '&' when the receipt address already has a query of its own.
         var doc = url + (url.Contains('?') ? "&" : "?") + "print=" + paper;
-        var err = await _receipts.PrintAsync(_prefs.ReceiptPrinter!, paper, docUrl: doc);
+        var err = await _receipts.PrintAsync(_prefs.ReceiptPrinter!, paper, url: doc);
         if (err is not null) Flash(err);
         else if (sayIt) Flash("Receipt printed");
     }
@@ -1012,7 +1014,7 @@ public sealed class PosForm : Form
         if (_receipts is null) return "The till is still starting.";
 
         var url = _cfg.BaseUrl.TrimEnd('/') + "/artist/receipt-test?print=" + paper;
-        var err = await _receipts.PrintAsync(printer, paper, docUrl: url);
+        var err = await _receipts.PrintAsync(printer, paper, url: url);
 
         // A page that would not load is not a printer answer: the local
         // sample is printed instead.

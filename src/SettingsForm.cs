@@ -141,8 +141,8 @@ public sealed class SettingsForm : Form
     {
         base.OnLayout(e);
         // The footer's height stays 0 until Build sizes it, so any layout pass before then is
-        // skipped.
-        if (_footer.Height > 0) LayOutPanels();
+        // skipped, as is one before the footer exists (setting Font in the constructor runs one on Mono).
+        if (_footer?.Height > 0) LayOutPanels();
     }
 
     private void Build(bool firstRun)
