@@ -487,6 +487,8 @@ public sealed class PosForm : Form
         if (_prefs.FullScreen) ApplyFullScreen(true);
 
         WriteDiagnostics();
+        // A till that was never set up opens its set-up first; Cancel leaves that for later.
+        if (!_prefs.Configured) OpenSettings(firstRun: true);
         // The start-up question is asked only on a start made by hand, and only before anything
         // has been configured.
         _askAboutStartup = !_prefs.Configured && !startedByWindows;
