@@ -70,21 +70,25 @@ function post(m) {
 }
 const api = (url, body) => fetch(url, {method: 'POST', headers: {'Content-Type': 'application/json'}, body: JSON.stringify(body || {})});
 function el(tag, text) { const e = document.createElement(tag); e.textContent = text; return e; }
+// A card keeps its element while it waits, as the till tells new cards from those it has seen by element.
+let kept = new Map();
 function draw(cards) {
-  $('posNewAppts').replaceChildren(...cards.map(c => {
-    const d = el('div', ''), pay = c.kind == 'pay', b = el('button', pay ? 'Check out ' + money(c.amount) : 'Accept');
-    d.className = 'card ' + c.kind;
-    if (pay) {
-      d.append(el('div', 'Ready to pay'), el('div', c.customer), b);
-      b.dataset.a = 'charge';
-      b.onclick = () => { due = c; $('coWho').textContent = c.customer + ': ' + money(c.amount); $('checkout').hidden = false; };
-    } else {
-      d.append(el('div', 'New appointment'), el('div', c.customer), el('div', c.service), el('div', c.time), b);
-      b.onclick = () => api('/artist/api/bookings/' + c.id + '/done').then(load);
-    }
-    return d;
-  }));
+  kept = new Map(cards.map(c => [c.kind + c.id, kept.get(c.kind + c.id) || card(c)]));
+  $('posNewAppts').replaceChildren(...kept.values());
   $('empty').hidden = cards.length > 0;
+}
+function card(c) {
+  const d = el('div', ''), pay = c.kind == 'pay', b = el('button', pay ? 'Check out ' + money(c.amount) : 'Accept');
+  d.className = 'card ' + c.kind;
+  if (pay) {
+    d.append(el('div', 'Ready to pay'), el('div', c.customer), b);
+    b.dataset.a = 'charge';
+    b.onclick = () => { due = c; $('coWho').textContent = c.customer + ': ' + money(c.amount); $('checkout').hidden = false; };
+  } else {
+    d.append(el('div', 'New appointment'), el('div', c.customer), el('div', c.service), el('div', c.time), b);
+    b.onclick = () => api('/artist/api/bookings/' + c.id + '/done').then(load);
+  }
+  return d;
 }
 // Redraw only on change, so a card the till is reading is not swapped out under it every 3 seconds.
 async function load() {
