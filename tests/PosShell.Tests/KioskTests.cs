@@ -1,0 +1,43 @@
+using PosShell;
+
+namespace PosShell.Tests;
+
+[Collection("till")]
+public sealed class KioskTests(Till till)
+{
+    // The same portal under another host name: off the till's own host.
+    private string Elsewhere => $"https://127.0.0.1:{till.Port}/artist/dashboard";
+    private bool Reached(string request) => till.PortalLog.Contains("\nGET " + request + " ");
+
+    [Fact]
+    public void KioskOn_CancelsOtherHosts_OpensOwnPopups_AndFoldsTheLoginPopupIntoTheTill()
+    {
+        var form = till.OpenSignedIn();
+        var page = Till.Page(form);
+
+        Till.Eval(page, $"location.href = '{Elsewhere}'; 1");
+        Thread.Sleep(1500);
+        Assert.False(Reached("/artist/dashboard"));
+        Assert.StartsWith(till.BaseUrl + "/artist/pos", Till.Source(page));
+
+        Till.Eval(page, "document.querySelector('a[href=\"/artist/popup\"]').click(); 1");
+        PopupForm? popup = null;
+        Assert.True(Till.Until(() => (popup = till.Forms<PopupForm>().FirstOrDefault()) != null));
+        Assert.True(Till.Until(() => Till.Source(popup!.Web) == till.BaseUrl + "/artist/popup"));
+        Assert.Equal("MelmeLio", Till.On(popup!, () => popup!.Text));
+        Till.Eval(popup!.Web, "window.close(); 1");
+        Assert.True(Till.Until(() => till.Forms<PopupForm>().Count == 0));
+
+        Till.Eval(page, "document.querySelector('a[href=\"/login\"]').click(); 1");
+        Assert.True(Till.Until(() => Reached("/login")));
+        Assert.Empty(till.Forms<PopupForm>());
+    }
+
+    [Fact]
+    public void KioskOff_LetsEverythingThrough()
+    {
+        var form = till.OpenSignedIn(p => p.Kiosk = false);
+        Till.Eval(Till.Page(form), $"location.href = '{Elsewhere}'; 1");
+        Assert.True(Till.Until(() => Reached("/artist/dashboard")));
+    }
+}

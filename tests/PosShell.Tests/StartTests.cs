@@ -1,0 +1,65 @@
+using PosShell;
+
+namespace PosShell.Tests;
+
+[Collection("till")]
+public sealed class StartTests(Till till)
+{
+    // Main is private, as an entry point is.
+    private static void Launch() => typeof(Program).GetMethod("Main", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, [new string[0]]);
+
+    private static void SaveGoodSignIn() => Store.SaveSignIn(new Store.SignIn { Identifier = "frontdesk", Password = "till-1234" });
+
+    [Fact]
+    public void Main_OpensTheBarAndCurtain_ThenTheTill_AndASecondLaunchOpensNothing()
+    {
+        till.Fresh();
+        SaveGoodSignIn();
+        var first = new Thread(Launch);
+        first.SetApartmentState(ApartmentState.STA);
+        first.Start();
+        PosForm? form = null;
+        Assert.True(Till.Until(() => (form = till.Forms<PosForm>().FirstOrDefault()) != null));
+        Assert.True(Till.Shows(form!, "Opening the till…"));
+        foreach (var text in new[] { "SALON AURORA", "Settings", "Full screen", "Reload", "Till" })
+            Assert.True(Till.Shows(form!, text), text);
+        Assert.True(till.AtTill(form!));
+
+        // The store's mutex is taken, so a second launch returns without a window of its own.
+        var second = new Thread(Launch);
+        second.Start();
+        Assert.True(second.Join(10000));
+        Assert.Single(till.Forms<PosForm>());
+
+        Till.On(form!, () => { form!.Close(); return 0; });
+        Assert.True(first.Join(10000));
+    }
+
+    [Fact]
+    public void Offline_ShowsNoConnectionWithTryAgain_WhichGoesHome()
+    {
+        till.Fresh(portal: false);
+        SaveGoodSignIn();
+        var form = till.Open();
+        Assert.True(Till.Until(() => Till.Shows(form, "No connection to " + till.BaseUrl)));
+        var retry = Till.Find<Button>(form, "Try again");
+        Assert.True(Till.On(form, () => retry.Visible));
+
+        till.StartPortal();
+        Till.On(form, () => { retry.PerformClick(); return 0; });
+        Assert.True(till.AtTill(form));
+    }
+
+    [Fact]
+    public void EveryStart_WritesTheLayoutRecord()
+    {
+        till.Fresh();
+        till.Open();
+        var layout = Path.Combine(Store.Dir, "layout.txt");
+        Assert.True(Till.Until(() => File.Exists(layout)));
+        var lines = File.ReadAllLines(layout);
+        Assert.Contains(lines, l => l.StartsWith("bar         top=0 height=") && l.EndsWith("shown=True"));
+        Assert.Contains("zoom        100%", lines);
+        Assert.Contains("reserved    yes", lines);
+    }
+}
