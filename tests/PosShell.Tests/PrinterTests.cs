@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using PosShell;
 
 namespace PosShell.Tests;
@@ -9,14 +8,6 @@ public sealed class PrinterTests(Till till)
     private static readonly byte[] Kick = { 0x1B, 0x70, 0x00, 0x19, 0xFA };
     private static byte[] Printed => File.ReadAllBytes(Till.PrinterOut);
     private static void Click(PosForm f, string id) => Till.Eval(Till.Page(f), $"document.getElementById('{id}').click(); 1");
-
-    private static string Poppler(string tool, string pdf)
-    {
-        var p = Process.Start(new ProcessStartInfo(tool, pdf + (tool == "pdftotext" ? " -" : "")) { UseShellExecute = false, RedirectStandardOutput = true })!;
-        var text = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        return text;
-    }
 
     [Fact]
     public void AtStart_TheMunbynIsFoundAnnouncedAndSaved()
@@ -53,12 +44,11 @@ public sealed class PrinterTests(Till till)
         Assert.True(Till.Until(() => Printed.Length > 1000));
         Thread.Sleep(500);
         Assert.Equal(Kick, Printed.Take(5));
-        var pdf = Path.Combine(Store.Dir, "receipt.pdf");
-        File.WriteAllBytes(pdf, Printed.Skip(5).ToArray());
+        var pdf = Printed.Skip(5).ToArray();
         // 58 mm is 164 points: Chromium rounds the page to its own pixel grid.
-        var width = System.Text.RegularExpressions.Regex.Match(Poppler("pdfinfo", pdf), @"Page size:\s+([\d.]+) x").Groups[1].Value;
+        var width = System.Text.RegularExpressions.Regex.Match(Till.Poppler("pdfinfo", pdf), @"Page size:\s+([\d.]+) x").Groups[1].Value;
         Assert.InRange(double.Parse(width, System.Globalization.CultureInfo.InvariantCulture), 163, 167);
-        var text = Poppler("pdftotext", pdf);
+        var text = Till.Poppler("pdftotext", pdf);
         Assert.Contains("Salon Aurora", text);
         Assert.Contains("Blow-dry", text);
     }

@@ -33,6 +33,10 @@ public sealed class SettingsTests(Till till)
             Assert.True(Till.Shows(s, heading), heading);
         Assert.Equal("★ " + Till.Munbyn, Till.On(s, () => Field<ComboBox>(s, 0).Items[1]));
 
+        Click(s, "Print a test receipt");
+        Assert.True(Till.Until(() => Till.Shows(s, "Sent to " + Till.Munbyn + ".")));
+        Assert.Contains("*** TEST RECEIPT ***", Till.Poppler("pdftotext", File.ReadAllBytes(Till.PrinterOut)));
+
         var loads = till.PortalLog.Split('\n').Count(l => l.StartsWith("GET /artist/pos "));
         Till.On(s, () =>
         {
@@ -57,10 +61,18 @@ public sealed class SettingsTests(Till till)
     }
 
     [Fact]
-    public void AnIdentifierWithoutAPassword_KeepsTheDialogOpen_ForgetRemovesTheSignIn()
+    public void Offline_TheTestReceiptIsTheTillsOwn_AnIdentifierWithoutAPasswordKeepsTheDialogOpen_ForgetRemovesTheSignIn()
     {
         till.Fresh(portal: false);
-        var s = Till.On(Till.Page(till.Open()), () => { var d = new SettingsForm(PosConfig.Load(out _), Store.LoadPrefs(), false); d.Show(); return d; });
+        var form = till.Open();
+        Assert.True(Till.Until(() => Till.Shows(form, "No connection")));
+        Click(form, "Settings");
+        var s = Wait<SettingsForm>();
+        // The portal's test receipt cannot load, so the till's own sample prints.
+        Click(s, "Print a test receipt");
+        Assert.True(Till.Until(() => Till.Shows(s, "Sent to " + Till.Munbyn + ".")));
+        Assert.Contains("If you can read this, receipts will print here.", Till.Poppler("pdftotext", File.ReadAllBytes(Till.PrinterOut)));
+
         Till.On(s, () => Field<TextBox>(s, 0).Text = "frontdesk");
         Click(s, "Save");
         var box = Message("OK");
