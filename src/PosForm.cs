@@ -52,6 +52,8 @@ public sealed class PosForm : Form
         AutoSize = true,
         Visible = false,
         AutoEllipsis = true,
+        // A service such as "Cut & colour" shows its "&", not a mnemonic.
+        UseMnemonic = false,
         Font = new("Segoe UI", 9.5f, FontStyle.Bold),
         LinkBehavior = LinkBehavior.AlwaysUnderline,
     };
@@ -113,6 +115,8 @@ public sealed class PosForm : Form
         // Controls added later sit behind earlier ones in WinForms, so each overlay is raised with
         // BringToFront when it is shown.
         foreach (var overlay in new Control[] { _curtain, _signIn }) _body.Controls.Add(overlay);
+        // The curtain starts raised, so the page stays covered until the first navigation decides.
+        _curtain.BringToFront();
 
         Load += async (_, _) => await StartAsync(startedByWindows);
     }
