@@ -43,7 +43,9 @@ public sealed class CoreWebView2Environment
         var tmp = Directory.CreateDirectory(Path.Combine(dir, "tmp")).FullName;
         var psi = new ProcessStartInfo(folder is null ? "chromium" : Path.Combine(folder, "chromium"),
             "--headless --no-sandbox --disable-gpu --disable-quic --remote-debugging-port=0 --user-data-dir=\"" + dir + "\" --no-first-run " +
-            "--disable-background-networking --disable-component-update --disable-sync --ignore-certificate-errors about:blank")
+            "--disable-background-networking --disable-component-update --disable-sync --ignore-certificate-errors " +
+            // WebView2 leaves a failed page alone; Chromium's own retries would each end as a cancelled load.
+            "--disable-auto-reload about:blank")
         { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true };
         psi.EnvironmentVariables["TMPDIR"] = tmp;
         var p = Process.Start(psi)!;

@@ -20,7 +20,9 @@ public sealed class StartTests(Till till)
         first.Start();
         PosForm? form = null;
         Assert.True(Till.Until(() => (form = till.Forms<PosForm>().FirstOrDefault()) != null));
-        Assert.True(Till.Shows(form!, "Opening the till…"));
+        // The curtain is up and in front of the page until the first page decides.
+        var curtain = Till.On(form!, () => Till.Find<Label>(form!, "Opening the till…").Parent!);
+        Assert.True(Till.On(form!, () => curtain.Visible && curtain.Parent!.Controls.GetChildIndex(curtain) == 0));
         foreach (var text in new[] { "SALON AURORA", "Settings", "Full screen", "Reload", "Till" })
             Assert.True(Till.Shows(form!, text), text);
         Assert.True(till.AtTill(form!));
@@ -42,6 +44,8 @@ public sealed class StartTests(Till till)
         SaveGoodSignIn();
         var form = till.Open();
         Assert.True(Till.Until(() => Till.Shows(form, "No connection to " + till.BaseUrl)));
+        Thread.Sleep(2500);   // and it stays: the failed page is not retried behind the till's back
+        Assert.True(Till.Shows(form, "No connection to " + till.BaseUrl));
         var retry = Till.Find<Button>(form, "Try again");
         Assert.True(Till.On(form, () => retry.Visible));
 
