@@ -110,6 +110,20 @@ public sealed class SettingsTests(Till till)
     }
 
     [Fact]
+    public void AStartByWindows_NeverAsksAboutStartingWithWindows()
+    {
+        till.Fresh();
+        Till.SavePrefs(p => p.Configured = false);
+        Store.SaveSignIn(new Store.SignIn { Identifier = "frontdesk", Password = "till-1234" });
+        var form = till.Open(startedByWindows: true);
+        Click(Wait<SettingsForm>(), "Cancel");
+        Assert.True(till.AtTill(form));
+        Thread.Sleep(1000);
+        Assert.DoesNotContain(till.Forms<Form>(), f => f is not PosForm);
+        Assert.False(Store.LoadPrefs().Configured);
+    }
+
+    [Fact]
     public void AutoStart_WritesThisExeWithStartup_SpotsAnotherCopy_AndRemoves()
     {
         const string run = @"Software\Microsoft\Windows\CurrentVersion\Run";
