@@ -26,6 +26,8 @@ public sealed class StartTests(Till till)
         foreach (var text in new[] { "SALON AURORA", "Settings", "Full screen", "Reload", "Till" })
             Assert.True(Till.Shows(form!, text), text);
         Assert.True(till.AtTill(form!));
+        Assert.Equal("1", Till.Eval(Till.Page(form!), "window.MFA_POS_APP"));
+        Assert.Contains(till.PortalLog.Split('\n'), l => l.StartsWith("GET /artist/pos ") && l.TrimEnd().EndsWith(" MelmeLio/1.0"));
 
         // The store's mutex is taken, so a second launch returns without a window of its own.
         var second = new Thread(Launch);
