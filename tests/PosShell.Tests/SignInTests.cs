@@ -15,6 +15,15 @@ public sealed class SignInTests(Till till)
 
     private static bool CardShown(PosForm f) => Till.On(f, () => Till.All(f).OfType<SignInPanel>().Single().Visible);
 
+    /// <summary>A fresh till with nothing saved, at its sign-in card once the card's page is ready.</summary>
+    private PosForm OpenCard()
+    {
+        till.Fresh();
+        var form = till.Open();
+        Assert.True(Till.Until(() => CardShown(form) && Till.Eval(Till.Card(form), "typeof app") == "\"object\""));
+        return form;
+    }
+
     [Fact]
     public void SavedSignIn_IsSubmittedOnce_AndLandsOnTheTill()
     {
@@ -39,9 +48,7 @@ public sealed class SignInTests(Till till)
     [Fact]
     public void ByHand_ABadPasswordIsClearedAndNotSaved_AGoodOneOpensTheTillAndIsSaved()
     {
-        till.Fresh();
-        var form = till.Open();
-        Assert.True(Till.Until(() => CardShown(form) && Till.Eval(Till.Card(form), "typeof app") == "\"object\""));
+        var form = OpenCard();
 
         Type(form, "frontdesk", "nope");
         Assert.True(Till.Until(() => Err(form).Contains("do not match")));
@@ -57,9 +64,7 @@ public sealed class SignInTests(Till till)
     [Fact]
     public void CardMessages_AnEmptyFieldOnlyReenables_AnAtSignSignsInByEmail()
     {
-        till.Fresh();
-        var form = till.Open();
-        Assert.True(Till.Until(() => CardShown(form) && Till.Eval(Till.Card(form), "typeof app") == "\"object\""));
+        var form = OpenCard();
 
         Type(form, "frontdesk", "");
         Assert.True(Till.Until(() => Till.Eval(Till.Card(form), "document.getElementById('go').disabled") == "false"));

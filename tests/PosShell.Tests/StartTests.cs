@@ -25,6 +25,7 @@ public sealed class StartTests(Till till)
         Assert.True(Till.On(form!, () => curtain.Visible && curtain.Parent!.Controls.GetChildIndex(curtain) == 0));
         foreach (var text in new[] { "SALON AURORA", "Settings", "Full screen", "Reload", "Till" })
             Assert.True(Till.Shows(form!, text), text);
+        Assert.Equal(Color.FromArgb(0x2E, 0x7D, 0x32).ToArgb(), Till.On(form!, () => Till.Find<Label>(form!, "SALON AURORA").ForeColor.ToArgb()));
         Assert.True(till.AtTill(form!));
         Assert.Equal("1", Till.Eval(Till.Page(form!), "window.MFA_POS_APP"));
         Assert.Contains(till.PortalLog.Split('\n'), l => l.StartsWith("GET /artist/pos ") && l.TrimEnd().EndsWith(" MelmeLio/1.0"));
