@@ -80,7 +80,7 @@ public sealed class SettingsTests(Till till)
         Click(box, "OK");
         Assert.True(Till.On(s, () => s.Visible));
 
-        Store.SaveSignIn(new Store.SignIn { Identifier = "frontdesk", Password = "till-1234" });
+        Till.SaveGoodSignIn();
         Click(s, "Forget the saved sign-in");
         Click(s, "Save");
         Assert.True(Till.Until(() => !Store.HasSignIn && till.Forms<SettingsForm>().Count == 0));
@@ -91,7 +91,7 @@ public sealed class SettingsTests(Till till)
     {
         till.Fresh();
         Till.SavePrefs(p => p.Configured = false);
-        Store.SaveSignIn(new Store.SignIn { Identifier = "frontdesk", Password = "till-1234" });
+        Till.SaveGoodSignIn();
         var form = till.Open();
         var setUp = Wait<SettingsForm>();
         Assert.Equal("Set up this till", Till.On(setUp, () => setUp.Text));
@@ -114,7 +114,7 @@ public sealed class SettingsTests(Till till)
     {
         till.Fresh();
         Till.SavePrefs(p => p.Configured = false);
-        Store.SaveSignIn(new Store.SignIn { Identifier = "frontdesk", Password = "till-1234" });
+        Till.SaveGoodSignIn();
         var form = till.Open(startedByWindows: true);
         Click(Wait<SettingsForm>(), "Cancel");
         Assert.True(till.AtTill(form));

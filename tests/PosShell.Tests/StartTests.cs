@@ -8,13 +8,11 @@ public sealed class StartTests(Till till)
     // Main is private, as an entry point is.
     private static void Launch() => typeof(Program).GetMethod("Main", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, [new string[0]]);
 
-    private static void SaveGoodSignIn() => Store.SaveSignIn(new Store.SignIn { Identifier = "frontdesk", Password = "till-1234" });
-
     [Fact]
     public void Main_OpensTheBarAndCurtain_ThenTheTill_AndASecondLaunchOpensNothing()
     {
         till.Fresh();
-        SaveGoodSignIn();
+        Till.SaveGoodSignIn();
         var first = new Thread(Launch);
         first.SetApartmentState(ApartmentState.STA);
         first.Start();
@@ -44,7 +42,7 @@ public sealed class StartTests(Till till)
     public void Offline_ShowsNoConnectionWithTryAgain_WhichGoesHome()
     {
         till.Fresh(portal: false);
-        SaveGoodSignIn();
+        Till.SaveGoodSignIn();
         var form = till.Open();
         Assert.True(Till.Until(() => Till.Shows(form, "No connection to " + till.BaseUrl)));
         Thread.Sleep(2500);   // and it stays: the failed page is not retried behind the till's back
