@@ -74,7 +74,8 @@ app.MapPost("/api/bookings", (BookingAsk a) => string.IsNullOrWhiteSpace(a.Custo
 app.MapPost("/api/payments", (PaymentAsk a) => string.IsNullOrWhiteSpace(a.Customer) || a.Amount <= 0
     ? Results.BadRequest("customer and a positive amount are required") : Made(store.AddPayment(a.Customer, a.Amount)));
 
-Console.WriteLine($"Portal stand-in for {Pages.Business} on https://localhost:{port}/");
+// Written once Kestrel listens: callers take this line as the sign that the portal is up.
+app.Lifetime.ApplicationStarted.Register(() => Console.WriteLine($"Portal stand-in for {Pages.Business} on https://localhost:{port}/"));
 app.Run();
 
 // Made fresh at each start so the stand-in needs no certificate files; the browser ignores certificate errors.

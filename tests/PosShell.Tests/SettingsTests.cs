@@ -53,8 +53,8 @@ public sealed class SettingsTests(Till till)
             Assert.True(AutoStart.Enabled && AutoStart.PointsHere);
             var saved = Store.LoadSignIn()!;
             Assert.Equal(("desk@salon.test", "email", "till-1234"), (saved.Identifier, saved.Method, saved.Password));
-            var prefs = Store.LoadPrefs();
-            Assert.Equal((false, 120), (prefs.Kiosk, prefs.Zoom));
+            // The till saves the dialog's choices once the dialog has closed.
+            Assert.True(Till.Until(() => Store.LoadPrefs() is { Kiosk: false, Zoom: 120 }));
             Assert.True(Till.Until(() => till.PortalLog.Split('\n').Count(l => l.StartsWith("GET /artist/pos ")) > loads));
         }
         finally { AutoStart.Set(false); }
