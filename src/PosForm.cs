@@ -137,6 +137,8 @@ public sealed class PosForm : Form
         _title.ForeColor = _accent;
         _title.Font = new Font("Segoe UI", 8.5f, FontStyle.Bold);
         _title.AutoSize = true;
+        // A name such as "Studio Nord & Co" shows its "&", not a mnemonic.
+        _title.UseMnemonic = false;
         _title.Location = new(14, 10);
         _bar.Controls.Add(_title);
 
@@ -661,8 +663,9 @@ public sealed class PosForm : Form
             return;
         }
 
-        // Signed in and on the till.
+        // Signed in and on the till. A sign-in by hand has worked, so the next login page is not its refusal.
         _loginTries = 0;
+        _manualAttempt = false;
         // Typed details are written only now, after a page past the login page has loaded, so a
         // rejected password is never stored.
         var pending = _pendingSave;

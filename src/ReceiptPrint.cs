@@ -77,8 +77,9 @@ public sealed class ReceiptPrint
             try
             {
                 // The script's result comes back as JSON text, so it is parsed with the invariant
-                // culture. Zero or an unparseable result keeps 600.
-                if (double.TryParse(await wv.CoreWebView2.ExecuteScriptAsync("Math.ceil(Math.max(document.documentElement.scrollHeight, document.body ? document.body.scrollHeight : 0))"),
+                // culture. Zero or an unparseable result keeps 600. The document's own box is measured:
+                // its scrollHeight is never less than the view's 900 px.
+                if (double.TryParse(await wv.CoreWebView2.ExecuteScriptAsync("Math.ceil(Math.max(document.documentElement.getBoundingClientRect().height, document.body ? document.body.scrollHeight : 0))"),
                                     System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double measured)
                     && measured > 0) px = measured;
             }

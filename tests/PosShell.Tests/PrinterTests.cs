@@ -7,6 +7,11 @@ public sealed class PrinterTests(Till till)
 {
     private static readonly byte[] Kick = { 0x1B, 0x70, 0x00, 0x19, 0xFA };
     private static byte[] Printed => File.ReadAllBytes(Till.PrinterOut);
+    private static (double width, double height) PageSize(byte[] pdf)
+    {
+        var size = System.Text.RegularExpressions.Regex.Match(Till.Poppler("pdfinfo", pdf), @"Page size:\s+([\d.]+) x ([\d.]+)").Groups;
+        return (double.Parse(size[1].Value, System.Globalization.CultureInfo.InvariantCulture), double.Parse(size[2].Value, System.Globalization.CultureInfo.InvariantCulture));
+    }
     private static void Click(PosForm f, string id) => Till.Eval(Till.Page(f), $"document.getElementById('{id}').click(); 1");
 
     [Fact]
@@ -40,14 +45,24 @@ public sealed class PrinterTests(Till till)
     public void CashSaleWithAutoPrint_OpensTheDrawerAndPrintsTheReceiptAt58mm()
     {
         var form = till.OpenSignedIn(p => { p.ReceiptPrinter = Till.Munbyn; p.AutoPrint = true; p.ReceiptPaper = 58; });
+        // Before any sale the page prints the portal's test receipt, which has more lines.
+        Click(form, "print");
+        Assert.True(Till.Until(() => Printed.Length > 1000));
+        Thread.Sleep(500);
+        var testReceipt = PageSize(Printed);
+        File.WriteAllBytes(Till.PrinterOut, []);
+
         Click(form, "cashSale");
         Assert.True(Till.Until(() => Printed.Length > 1000));
         Thread.Sleep(500);
         Assert.Equal(Kick, Printed.Take(5));
         var pdf = Printed.Skip(5).ToArray();
         // 58 mm is 164 points: Chromium rounds the page to its own pixel grid.
-        var width = System.Text.RegularExpressions.Regex.Match(Till.Poppler("pdfinfo", pdf), @"Page size:\s+([\d.]+) x").Groups[1].Value;
-        Assert.InRange(double.Parse(width, System.Globalization.CultureInfo.InvariantCulture), 163, 167);
+        var (width, height) = PageSize(pdf);
+        Assert.InRange(width, 163, 167);
+        // The page is as tall as the receipt: a short one is well under 9 in, a longer one taller.
+        Assert.InRange(height, 144, 6 * 72);
+        Assert.True(testReceipt.height > height, $"{testReceipt.height} > {height}");
         var text = Till.Poppler("pdftotext", pdf);
         Assert.Contains("Salon Aurora", text);
         Assert.Contains("Blow-dry", text);

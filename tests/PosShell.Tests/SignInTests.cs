@@ -59,6 +59,11 @@ public sealed class SignInTests(Till till)
         Assert.True(till.AtTill(form));
         Assert.True(Till.Until(() => Store.LoadSignIn()?.Password == "till-1234"));
         Assert.Equal("username", Store.LoadSignIn()!.Method);
+
+        // Signed out by the portal, the till signs itself in again with what was just saved.
+        Till.Eval(Till.Page(form), "document.querySelector('a[href=\"/logout\"]').click(); 1");
+        Assert.True(Till.Until(() => Posts == 3));
+        Assert.True(till.AtTill(form));
     }
 
     [Fact]

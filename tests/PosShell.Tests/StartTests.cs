@@ -12,6 +12,8 @@ public sealed class StartTests(Till till)
     public void Main_OpensTheBarAndCurtain_ThenTheTill_AndASecondLaunchOpensNothing()
     {
         till.Fresh();
+        var pos = Path.Combine(Store.Dir, "pos.json");
+        File.WriteAllText(pos, File.ReadAllText(pos).Replace("Salon Aurora", "Studio Nord & Co"));
         Till.SaveGoodSignIn();
         var first = new Thread(Launch);
         first.SetApartmentState(ApartmentState.STA);
@@ -21,9 +23,12 @@ public sealed class StartTests(Till till)
         // The curtain is up and in front of the page until the first page decides.
         var curtain = Till.On(form!, () => Till.Find<Label>(form!, "Opening the till…").Parent!);
         Assert.True(Till.On(form!, () => curtain.Visible && curtain.Parent!.Controls.GetChildIndex(curtain) == 0));
-        foreach (var text in new[] { "SALON AURORA", "Settings", "Full screen", "Reload", "Till" })
+        foreach (var text in new[] { "STUDIO NORD & CO", "Settings", "Full screen", "Reload", "Till" })
             Assert.True(Till.Shows(form!, text), text);
-        Assert.Equal(Color.FromArgb(0x2E, 0x7D, 0x32).ToArgb(), Till.On(form!, () => Till.Find<Label>(form!, "SALON AURORA").ForeColor.ToArgb()));
+        var title = Till.Find<Label>(form!, "STUDIO NORD & CO");
+        Assert.Equal(Color.FromArgb(0x2E, 0x7D, 0x32).ToArgb(), Till.On(form!, () => title.ForeColor.ToArgb()));
+        // The "&" is drawn: the title takes the room of a label that shows it.
+        Assert.Equal(Till.On(form!, () => new Label { Font = title.Font, Text = "STUDIO NORD && CO" }.PreferredWidth), Till.On(form!, () => title.PreferredWidth));
         Assert.True(till.AtTill(form!));
         Assert.Equal("1", Till.Eval(Till.Page(form!), "window.MFA_POS_APP"));
         Assert.Contains(till.PortalLog.Split('\n'), l => l.StartsWith("GET /artist/pos ") && l.TrimEnd().EndsWith(" MelmeLio/1.0"));
