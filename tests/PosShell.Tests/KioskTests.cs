@@ -28,8 +28,10 @@ public sealed class KioskTests(Till till)
         Till.Eval(popup!.Web, "window.close(); 1");
         Assert.True(Till.Until(() => till.Forms<PopupForm>().Count == 0));
 
-        Till.Eval(page, "document.querySelector('a[href=\"/login\"]').click(); 1");
-        Assert.True(Till.Until(() => Reached("/login")));
+        var logins = till.PortalLog.Split('\n').Count(l => l.StartsWith("GET /login "));
+        // Clicked after the script returns: the till's page leaves for the sign-in while the pop-up's opener still waits.
+        Till.Eval(page, "setTimeout(() => document.querySelector('a[href=\"/login\"]').click()); 1");
+        Assert.True(Till.Until(() => till.PortalLog.Split('\n').Count(l => l.StartsWith("GET /login ")) > logins));
         Assert.Empty(till.Forms<PopupForm>());
     }
 
