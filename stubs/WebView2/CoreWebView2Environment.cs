@@ -94,16 +94,20 @@ public sealed class CoreWebView2Environment
 
     internal Task Close(string tid) => Cdp.Send("Target.closeTarget", new { targetId = tid });
 
-    // A refused pop-up: its first request fails, it is let go (its opener waits until then) and closed.
-    internal Task Refuse(string tid, string sid)
+    // A refused pop-up: its first request fails, it is let go (its opener waits until then) and closed once
+    // that request has failed; closed sooner, Chromium would send the request on.
+    internal async Task Refuse(string tid, string sid)
     {
+        var failed = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         _sessions[sid] = (m, p) =>
         {
-            if (m == "Fetch.requestPaused") _ = Cdp.Send("Fetch.failRequest", new { requestId = p.Str("requestId"), errorReason = "Aborted" }, sid);
+            if (m == "Fetch.requestPaused")
+                Cdp.Send("Fetch.failRequest", new { requestId = p.Str("requestId"), errorReason = "Aborted" }, sid).ContinueWith(_ => failed.TrySetResult(true));
         };
         _ = Cdp.Send("Fetch.enable", new { patterns = new[] { new { urlPattern = "*" } } }, sid);
         _ = Cdp.Send("Runtime.runIfWaitingForDebugger", null, sid);
-        return Close(tid);
+        await Task.WhenAny(failed.Task, Task.Delay(2000));
+        await Close(tid);
     }
 
     void OnEvent(string method, JsonElement p, string? session)
