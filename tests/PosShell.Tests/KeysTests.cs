@@ -27,9 +27,9 @@ public sealed class KeysTests(Till till)
         Assert.True(Till.Until(() => !Full(form)));
         Assert.False(Store.LoadPrefs().FullScreen);
 
-        var loads = till.PortalLog.Split('\n').Count(l => l.StartsWith("GET /artist/pos "));
+        var loads = till.Requests("GET /artist/pos ");
         Press(form, "F5");
-        Assert.True(Till.Until(() => till.PortalLog.Split('\n').Count(l => l.StartsWith("GET /artist/pos ")) > loads));
+        Assert.True(Till.Until(() => till.Requests("GET /artist/pos ") > loads));
     }
 
     [Fact]

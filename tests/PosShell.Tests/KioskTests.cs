@@ -28,10 +28,10 @@ public sealed class KioskTests(Till till)
         Till.Eval(popup!.Web, "window.close(); 1");
         Assert.True(Till.Until(() => till.Forms<PopupForm>().Count == 0));
 
-        var logins = till.PortalLog.Split('\n').Count(l => l.StartsWith("GET /login "));
+        var logins = till.Requests("GET /login ");
         // Clicked after the script returns: the till's page leaves for the sign-in while the pop-up's opener still waits.
         Till.Eval(page, "setTimeout(() => document.querySelector('a[href=\"/login\"]').click()); 1");
-        Assert.True(Till.Until(() => till.PortalLog.Split('\n').Count(l => l.StartsWith("GET /login ")) > logins));
+        Assert.True(Till.Until(() => till.Requests("GET /login ") > logins));
         Assert.Empty(till.Forms<PopupForm>());
     }
 

@@ -12,6 +12,13 @@ public sealed class PrinterTests(Till till)
         var size = System.Text.RegularExpressions.Regex.Match(Till.Poppler("pdfinfo", pdf), @"Page size:\s+([\d.]+) x ([\d.]+)").Groups;
         return (double.Parse(size[1].Value, System.Globalization.CultureInfo.InvariantCulture), double.Parse(size[2].Value, System.Globalization.CultureInfo.InvariantCulture));
     }
+    /// <summary>A print job's bytes, once the queue has written all of it.</summary>
+    private static byte[] Job()
+    {
+        Assert.True(Till.Until(() => Printed.Length > 1000));
+        Thread.Sleep(500);
+        return Printed;
+    }
     private static void Click(PosForm f, string id) => Till.Eval(Till.Page(f), $"document.getElementById('{id}').click(); 1");
 
     [Fact]
@@ -47,16 +54,13 @@ public sealed class PrinterTests(Till till)
         var form = till.OpenSignedIn(p => { p.ReceiptPrinter = Till.Munbyn; p.AutoPrint = true; p.ReceiptPaper = 58; });
         // Before any sale the page prints the portal's test receipt, which has more lines.
         Click(form, "print");
-        Assert.True(Till.Until(() => Printed.Length > 1000));
-        Thread.Sleep(500);
-        var testReceipt = PageSize(Printed);
+        var testReceipt = PageSize(Job());
         File.WriteAllBytes(Till.PrinterOut, []);
 
         Click(form, "cashSale");
-        Assert.True(Till.Until(() => Printed.Length > 1000));
-        Thread.Sleep(500);
-        Assert.Equal(Kick, Printed.Take(5));
-        var pdf = Printed.Skip(5).ToArray();
+        var job = Job();
+        Assert.Equal(Kick, job.Take(5));
+        var pdf = job.Skip(5).ToArray();
         // 58 mm is 164 points: Chromium rounds the page to its own pixel grid.
         var (width, height) = PageSize(pdf);
         Assert.InRange(width, 163, 167);

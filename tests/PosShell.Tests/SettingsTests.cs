@@ -37,7 +37,7 @@ public sealed class SettingsTests(Till till)
         Assert.True(Till.Until(() => Till.Shows(s, "Sent to " + Till.Munbyn + ".")));
         Assert.Contains("*** TEST RECEIPT ***", Till.Poppler("pdftotext", File.ReadAllBytes(Till.PrinterOut)));
 
-        var loads = till.PortalLog.Split('\n').Count(l => l.StartsWith("GET /artist/pos "));
+        var loads = till.Requests("GET /artist/pos ");
         Till.On(s, () =>
         {
             Field<TextBox>(s, 0).Text = "desk@salon.test";                // the password stays blank: the saved one is kept
@@ -55,7 +55,7 @@ public sealed class SettingsTests(Till till)
             Assert.Equal(("desk@salon.test", "email", "till-1234"), (saved.Identifier, saved.Method, saved.Password));
             // The till saves the dialog's choices once the dialog has closed.
             Assert.True(Till.Until(() => Store.LoadPrefs() is { Kiosk: false, Zoom: 120 }));
-            Assert.True(Till.Until(() => till.PortalLog.Split('\n').Count(l => l.StartsWith("GET /artist/pos ")) > loads));
+            Assert.True(Till.Until(() => till.Requests("GET /artist/pos ") > loads));
         }
         finally { AutoStart.Set(false); }
     }

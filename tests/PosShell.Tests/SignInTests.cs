@@ -5,7 +5,7 @@ namespace PosShell.Tests;
 [Collection("till")]
 public sealed class SignInTests(Till till)
 {
-    private int Posts => till.PortalLog.Split('\n').Count(l => l.StartsWith("POST /login"));
+    private int Posts => till.Requests("POST /login");
 
     private static string Err(PosForm f) => Till.Eval(Till.Card(f), "document.getElementById('err').textContent");
 
