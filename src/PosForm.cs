@@ -815,10 +815,11 @@ public sealed class PosForm : Form
 
     /// <summary>
     /// Trailing slashes are ignored on both sides, and the match is on the end of the path. With a
-    /// LoginPath of "/login/", a path of "/artist/login" counts as the login page.
+    /// LoginPath of "/login/", a path of "/artist/login" counts as the login page. Only the portal's own
+    /// host counts: the saved sign-in is never filled into another site's form (kiosk off).
     /// </summary>
     private bool IsLoginPage(string url)
-        => Uri.TryCreate(url, UriKind.Absolute, out var uri)
+        => Uri.TryCreate(url, UriKind.Absolute, out var uri) && _cfg.IsAllowed(uri)
         && uri.AbsolutePath.TrimEnd('/').EndsWith(_cfg.LoginPath.TrimEnd('/'), StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
@@ -894,6 +895,9 @@ public sealed class PosForm : Form
         // ignored.
         try { msg = e.TryGetWebMessageAsString(); }
         catch { return; }
+        // Cards, receipts, sales and the drawer are the portal's to announce; another site's page (kiosk off)
+        // is not heard. The keys below are the person's own on any page.
+        var fromPortal = Uri.TryCreate(e.Source, UriKind.Absolute, out var source) && _cfg.IsAllowed(source);
 
         (string prefix, Action<JsonElement> act)[] withData =
         {
@@ -910,6 +914,7 @@ public sealed class PosForm : Form
             // (after "pos:appt" comes "s", not ":"). The order of the table therefore does not
             // matter, and the comparison is ordinal.
             if (!msg.StartsWith(prefix, StringComparison.Ordinal)) continue;
+            if (!fromPortal) return;
 
             JsonElement root;
             try
@@ -961,7 +966,7 @@ public sealed class PosForm : Form
             case "pos:zoom0":
                 BeginInvoke(new Action(() => Zoom(0)));
                 break;
-            case "pos:drawer":
+            case "pos:drawer" when fromPortal:
                 BeginInvoke(new Action(() => OpenDrawer(true)));
                 break;
         }

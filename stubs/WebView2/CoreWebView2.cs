@@ -297,7 +297,8 @@ public sealed class CoreWebView2
     void Message(JsonElement e)
     {
         if (e.TryGetProperty("f", out var f)) { FullScreen(f.GetBoolean()); return; }
-        var a = new CoreWebView2WebMessageReceivedEventArgs(e.Obj("m").GetRawText(), e.Obj("s").ValueKind == JsonValueKind.True);
+        // Source: the main frame's address when the message came (the stand-in does not tell frames apart).
+        var a = new CoreWebView2WebMessageReceivedEventArgs(e.Obj("m").GetRawText(), e.Obj("s").ValueKind == JsonValueKind.True, _source);
         Raise(() => WebMessageReceived?.Invoke(this, a));
     }
 

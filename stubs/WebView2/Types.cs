@@ -99,7 +99,9 @@ public sealed class CoreWebView2WebMessageReceivedEventArgs : EventArgs
 {
     readonly string _json;
     readonly bool _isString;
-    internal CoreWebView2WebMessageReceivedEventArgs(string json, bool isString) { _json = json; _isString = isString; }
+    internal CoreWebView2WebMessageReceivedEventArgs(string json, bool isString, string source) { _json = json; _isString = isString; Source = source; }
+    // The address of the document that posted the message.
+    public string Source { get; }
     // Like WebView2: only a string message can be read as a string.
     public string TryGetWebMessageAsString() =>
         _isString ? JsonSerializer.Deserialize<string>(_json)! : throw new ArgumentException("The web message is not a string.");

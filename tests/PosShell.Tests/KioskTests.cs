@@ -36,10 +36,23 @@ public sealed class KioskTests(Till till)
     }
 
     [Fact]
-    public void KioskOff_LetsEverythingThrough()
+    public void KioskOff_LetsEverythingThrough_ButTheSavedSignInAndTheDrawerStayWithThePortal()
     {
-        var form = till.OpenSignedIn(p => p.Kiosk = false);
-        Till.Eval(Till.Page(form), $"location.href = '{Elsewhere}'; 1");
-        Assert.True(Till.Until(() => Reached("/artist/dashboard")));
+        var form = till.OpenSignedIn(p => { p.Kiosk = false; p.ReceiptPrinter = Till.Munbyn; });
+        var page = Till.Page(form);
+        var (posts, homes) = (till.Requests("POST /login"), till.Requests("GET /artist/pos "));
+        Till.Eval(page, $"location.href = '{Elsewhere}'; 1");
+        // Not signed in there, the other host answers with its own login page, which gets no saved sign-in;
+        // the first page after the sign-in is sent to the till once, as ever.
+        Assert.True(Till.Until(() => Reached("/artist/dashboard") && till.Requests("GET /artist/pos ") > homes));
+        Assert.Equal(posts, till.Requests("POST /login"));
+
+        // Its page is not heard on the drawer; the keys are the person's own on any page.
+        Till.Eval(page, $"location.href = 'https://127.0.0.1:{till.Port}/forgot-password'; 1");
+        Assert.True(Till.Until(() => Till.Source(page).EndsWith("/forgot-password")));
+        Till.Eval(page, "chrome.webview.postMessage('pos:drawer'); chrome.webview.postMessage('pos:home'); 1");
+        Assert.True(till.AtTill(form));
+        Thread.Sleep(1000);
+        Assert.Empty(File.ReadAllBytes(Till.PrinterOut));
     }
 }
