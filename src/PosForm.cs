@@ -645,6 +645,9 @@ public sealed class PosForm : Form
     {
         if (!e.IsSuccess)
         {
+            // A navigation the kiosk cancelled, or one a newer navigation replaced, leaves the page that shows as it
+            // is; under the curtain there is nothing else to show, so the error and "Try again" still do.
+            if (e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled && !_curtain.Visible) return;
             var offline = e.WebErrorStatus is CoreWebView2WebErrorStatus.Disconnected
                                            or CoreWebView2WebErrorStatus.CannotConnect
                                            or CoreWebView2WebErrorStatus.HostNameNotResolved;

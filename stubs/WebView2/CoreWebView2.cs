@@ -57,7 +57,6 @@ public sealed class CoreWebView2
     readonly Action<string, Action> _frame;               // a screencast PNG and its ack, to the control
     readonly List<string> _scripts = [];
     readonly List<Regex> _filters = [];
-    readonly HashSet<string> _cancelled = [];             // network ids of navigations a handler cancelled
     readonly Queue<(string Tid, string Sid)> _openTargets = new();
     (string Url, int At)? _openUrl;                       // the latest Page.windowOpen, and when it came
     string _tid = "", _sid = "", _source = "about:blank", _mainRequest = "";
@@ -252,10 +251,11 @@ public sealed class CoreWebView2
                 break;
             case "Network.loadingFailed":
                 if (p.Str("requestId") is not { } id || id != _mainRequest) break;
-                lock (_cancelled) if (_cancelled.Remove(id)) break;
                 var err = p.Str("errorText") ?? "";
                 var i = Array.FindIndex(Errors, e => err.Contains(e));
-                if (i == 3) Completed(CoreWebView2WebErrorStatus.OperationCanceled); // no page commits after it
+                // ERR_ABORTED: a handler's cancel or a newer navigation. As in WebView2, it completes at once as
+                // OperationCanceled, since no page commits after it.
+                if (i == 3) Completed(CoreWebView2WebErrorStatus.OperationCanceled);
                 else _navError = i < 0 ? CoreWebView2WebErrorStatus.Unknown : (CoreWebView2WebErrorStatus)(i + 1);
                 break;
             case "Page.frameNavigated":
@@ -321,7 +321,6 @@ public sealed class CoreWebView2
                 var a = new CoreWebView2NavigationStartingEventArgs(url + p.Obj("request").Str("urlFragment"));
                 if (await OnUi(() => { NavigationStarting?.Invoke(this, a); return a.Cancel; }))
                 {
-                    lock (_cancelled) _cancelled.Add(p.Str("networkId") ?? id);
                     await Call("Fetch.failRequest", new { requestId = id, errorReason = "Aborted" });
                     return;
                 }

@@ -19,6 +19,7 @@ public sealed class KioskTests(Till till)
         Thread.Sleep(1500);
         Assert.False(Reached("/artist/dashboard"));
         Assert.StartsWith(till.BaseUrl + "/artist/pos", Till.Source(page));
+        Assert.False(Till.Shows(form, "did not load"));
 
         Till.Eval(page, "document.querySelector('a[href=\"/artist/popup\"]').click(); 1");
         PopupForm? popup = null;
