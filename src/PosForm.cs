@@ -130,8 +130,8 @@ public sealed class PosForm : Form
     private void BuildBar()
     {
         _bar.BackColor = BarBack;
-        _bar.Paint += (_, e) => e.Graphics.DrawLine(new(BarLine),
-            0, _bar.Height - 1, _bar.Width, _bar.Height - 1);
+        _bar.Paint += (_, e) => { using var line = new Pen(BarLine); e.Graphics.DrawLine(line,
+            0, _bar.Height - 1, _bar.Width, _bar.Height - 1); };
 
         _title.Text = _cfg.BusinessName.ToUpperInvariant();
         _title.ForeColor = _accent;
