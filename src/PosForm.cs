@@ -1035,7 +1035,7 @@ public sealed class PosForm : Form
 
         // A page that would not load is not a printer answer: the local
         // sample is printed instead.
-        if (err is "That page was not a receipt (is the till still signed in?)."
+        if (err is ReceiptPrint.NotAReceipt
                 || err?.StartsWith("The receipt would not load") == true
                 || err?.StartsWith("The receipt took too long") == true)
             err = await _receipts.PrintAsync(printer, paper,
