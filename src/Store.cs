@@ -18,7 +18,7 @@ public static class Store
     /// </summary>
     public static string? Override { get; } = string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("ALMEREX_DATA_DIR")) ? null : Environment.GetEnvironmentVariable("ALMEREX_DATA_DIR");
     // A second copy of the till on the same machine. Separate LOCALAPPDATA
-    // folder - its own WebView2 profile, its own session.json - so two logins
+    // folder - its own WebView2 profile, its own signin.dat - so two logins
     // to different racks don't trample each other's state.
     public static string Dir { get; } = Init();
     public static string WebViewDir { get; } = Path.Combine(Dir, "WebView2");
